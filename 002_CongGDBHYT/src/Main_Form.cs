@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Net.Http; 
 using System.Net.Http.Headers; 
-using Spire.Xls;
 using System.Net.NetworkInformation;
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -18,7 +17,64 @@ namespace Cong_GDBHYT
 {
     public partial class Main_Form : Form
     {
-        
+        string Folder_Path = AppDomain.CurrentDomain.BaseDirectory;
+        int trang_nap, tong_so_trang, trang_vua_nap;
+
+        public Main_Form()
+        {
+            InitializeComponent();
+        }
+
+        private void Main_Form_Load(object sender, EventArgs e)
+        {
+            get_tk();
+        }
+
+        private void btn_tinh_tong_Click(object sender, EventArgs e)
+        {
+            tongcp();
+        }
+
+        private void btn_chuan_3360_Click(object sender, EventArgs e)
+        {
+            chuan_3360();
+        }
+
+        private void btn_dang_nhap_Click(object sender, EventArgs e)
+        {
+            Set_ACC();
+        }
+
+        private void btn_nap_xml_Click(object sender, EventArgs e)
+        {
+            // Queued, and skipped while the box is empty: a page that comes twice presses this
+            // button again and then clears the box.
+            BeginInvoke(new Action(() => { if (richTextBox1.Text != "") Nap_xml_ra_table_bn(); }));
+        }
+
+        // 3360 report date, dd/MM/yyyy HH:mm, to the yyyyMMddHHmm form that chuan_3360 parses.
+        string chuyen_doi_ngay(string ngay)
+        {
+            return DateTime.ParseExact(ngay.Trim(), "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture).ToString("yyyyMMddHHmm");
+        }
+
+        // Portal date cell to yyyyMMddHHmm; a blank cell gives "".
+        string ChuyenNgay(string ngay)
+        {
+            string gia_tri = ngay.Replace("&nbsp;", "").Trim();
+            DateTime dt;
+            if (DateTime.TryParseExact(gia_tri, new[] { "dd/MM/yyyy HH:mm", "dd/MM/yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
+            {
+                return dt.ToString("yyyyMMddHHmm");
+            }
+            return gia_tri;
+        }
+
+        // Portal money cell to the text ConvertToDouble reads, as the list-page branch does it.
+        string ChuyenTien(string tien)
+        {
+            return tien.Replace(",", ".").Replace("&nbsp;", "0").Trim();
+        }
 
         public void chuan_3360()
         {
@@ -159,7 +215,7 @@ namespace Cong_GDBHYT
             // The captcha text is lower-cased before it is sent. The scripts are queued in order,
             // and login() comes last so it runs after every field has been set.
             browser.ExecuteScriptAsync("document.getElementById('Captcha_TB_I').value='" + Chuoi_js(richTextBox_Captcha.Text.ToLower()) + "'"); 
-            browser.ExecuteScriptAsync("document.getElementById('username').value='" + Chuoi_js(txt_user.Text) + "'"); 
+            browser.ExecuteScriptAsync("document.getElementById('username').value='" + Chuoi_js(txt_username_gdbh.Text) + "'"); 
             browser.ExecuteScriptAsync("document.getElementById('password').value='" + Chuoi_js(txt_password.Text) + "'");
             browser.ExecuteScriptAsync("document.getElementById('macskcb').value='" + Chuoi_js(txt_ma_cskcb.Text) + "'"); 
             browser.ExecuteScriptAsync("login();"); 
