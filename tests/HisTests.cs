@@ -72,15 +72,15 @@ public class HisTests
         using (Main_Form form = Form_3360("his_ghi", dong_1, dong_2))
         {
             form.Tim<Button>("btn_chuan_3360").PerformClick();
-            DataTable bang = (DataTable)form.Tim<DataGridView>("GridView_HIS").DataSource;
-            Assert.Equal(2, bang.Rows.Count);
-            Assert.Equal(1, bang.Rows[0]["stt"]);
-            Assert.Equal("BN001", bang.Rows[0]["makcb"]);
-            Assert.Equal("DN4797932123456", bang.Rows[0]["MA_THE"]);
-            Assert.Equal(new DateTime(2024, 1, 2, 8, 30, 0), bang.Rows[0]["ngaydk"]);
-            Assert.Equal(new DateTime(2024, 1, 3, 11, 45, 0), bang.Rows[1]["ngaytt"]);
-            Assert.Equal("150000", bang.Rows[1]["tongsautru"]);
-            Assert.Equal("40000", bang.Rows[0]["bntt"]);
+            DataGridViewRowCollection dong = form.Tim<DataGridView>("GridView_HIS").Rows;
+            Assert.Equal(3, dong.Count);
+            Assert.Equal(1, dong[0].Cells["stt_his"].Value);
+            Assert.Equal("BN001", dong[0].Cells["makcb"].Value);
+            Assert.Equal("DN4797932123456", dong[0].Cells["MA_THE"].Value);
+            Assert.Equal(new DateTime(2024, 1, 2, 8, 30, 0), dong[0].Cells["NGAY_VAO"].Value);
+            Assert.Equal(new DateTime(2024, 1, 3, 11, 45, 0), dong[1].Cells["NGAY_RA"].Value);
+            Assert.Equal("150000", dong[1].Cells["tongsautru"].Value);
+            Assert.Equal("40000", dong[0].Cells["bnphainopthem"].Value);
             Assert.True(form.Tim<Button>("btn_loc").Enabled);
             Assert.True(form.Tim<Button>("btn_xuat_excel_ds").Visible);
             Assert.Equal("SELECT * FROM baocao_his", form.Tim<TextBox>("txt_code").Text);

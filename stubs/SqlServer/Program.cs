@@ -143,10 +143,6 @@ namespace SqlServer
                                 Done(w, 0xFD, 0x02, 0);
                             }
                         }
-                        else if (header[0] == 0x06)
-                        {
-                            Done(w, 0xFD, 0x20, 0); // attention acknowledged
-                        }
                         Send(stream, reply.ToArray());
                     }
                 }
