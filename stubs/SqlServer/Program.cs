@@ -50,7 +50,7 @@ namespace SqlServer
 
         const string Name = @"(?:\[?dbo\]?\.)?\[?(\w+)\]?";
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-        readonly Dictionary<string, Dictionary<string, Table>> databases = new Dictionary<string, Dictionary<string, Table>>();
+        readonly Dictionary<string, Dictionary<string, Table>> databases = new Dictionary<string, Dictionary<string, Table>>(StringComparer.OrdinalIgnoreCase);
         readonly TcpListener listener;
         public readonly int Port;
 
@@ -64,7 +64,8 @@ namespace SqlServer
 
         void Serve(TcpClient client)
         {
-            string database = "master", identityInsert = null;
+            string database = "master";
+            Table identityInsert = null;
             using (client)
             using (NetworkStream stream = client.GetStream())
             {
@@ -133,8 +134,8 @@ namespace SqlServer
                             {
                                 lock (databases)
                                 {
-                                    if (!databases.ContainsKey(database.ToLowerInvariant())) databases[database.ToLowerInvariant()] = new Dictionary<string, Table>();
-                                    Execute(w, databases[database.ToLowerInvariant()], sql, parameters, ref identityInsert);
+                                    if (!databases.ContainsKey(database)) databases[database] = new Dictionary<string, Table>(StringComparer.OrdinalIgnoreCase);
+                                    Execute(w, databases[database], sql, parameters, ref identityInsert);
                                 }
                             }
                             catch (SqlError error)
@@ -151,7 +152,7 @@ namespace SqlServer
             }
         }
 
-        void Execute(BinaryWriter w, Dictionary<string, Table> tables, string sql, Dictionary<string, string> parameters, ref string identityInsert)
+        void Execute(BinaryWriter w, Dictionary<string, Table> tables, string sql, Dictionary<string, string> parameters, ref Table identityInsert)
         {
             Match match;
             if (sql == null)
@@ -160,13 +161,13 @@ namespace SqlServer
             }
             else if ((match = Regex.Match(sql, @"^\s*DROP\s+TABLE\s+" + Name + @"\s*$", RegexOptions.IgnoreCase)).Success)
             {
-                if (!tables.Remove(match.Groups[1].Value.ToLowerInvariant()))
+                if (!tables.Remove(match.Groups[1].Value))
                     throw new SqlError(3701, "Cannot drop the table '" + match.Groups[1].Value + "', because it does not exist or you do not have permission.");
                 Done(w, 0xFD, 0, 0);
             }
             else if ((match = Regex.Match(sql, @"^\s*CREATE\s+TABLE\s+" + Name + @"\s*\((.*)\)\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline)).Success)
             {
-                if (tables.ContainsKey(match.Groups[1].Value.ToLowerInvariant()))
+                if (tables.ContainsKey(match.Groups[1].Value))
                     throw new SqlError(2714, "There is already an object named '" + match.Groups[1].Value + "' in the database.");
                 Table table = new Table();
                 foreach (string definition in Regex.Split(match.Groups[2].Value, @",(?![^(]*\))"))
@@ -176,15 +177,14 @@ namespace SqlServer
                     table.Columns.Add(new Column { Name = column.Groups[1].Value, Type = column.Groups[2].Value.ToLowerInvariant(), Length = column.Groups[3].Success ? int.Parse(column.Groups[3].Value) : 1, Identity = column.Groups[4].Success, NotNull = column.Groups[4].Success || column.Groups[6].Value.ToUpperInvariant().StartsWith("NOT") });
                     if (column.Groups[4].Success) table.NextIdentity = int.Parse(column.Groups[5].Value);
                 }
-                tables[match.Groups[1].Value.ToLowerInvariant()] = table;
+                tables[match.Groups[1].Value] = table;
                 Done(w, 0xFD, 0, 0);
             }
             else if ((match = Regex.Match(sql, @"^\s*SET\s+IDENTITY_INSERT\s+" + Name + @"\s+(ON|OFF)\s*$", RegexOptions.IgnoreCase)).Success)
             {
-                Find(tables, match.Groups[1].Value);
-                bool on = match.Groups[2].Value.ToUpperInvariant() == "ON";
-                if (on) identityInsert = match.Groups[1].Value.ToLowerInvariant();
-                else if (identityInsert == match.Groups[1].Value.ToLowerInvariant()) identityInsert = null;
+                Table table = Find(tables, match.Groups[1].Value);
+                if (match.Groups[2].Value.ToUpperInvariant() == "ON") identityInsert = table;
+                else if (identityInsert == table) identityInsert = null;
                 Done(w, 0xFD, 0, 0);
             }
             else if ((match = Regex.Match(sql, @"^\s*INSERT\s+INTO\s+" + Name + @"\s*\(([^)]*)\)\s*VALUES\s*\(([^)]*)\)\s*$", RegexOptions.IgnoreCase)).Success)
@@ -200,7 +200,7 @@ namespace SqlServer
                     int index = table.Columns.FindIndex(c => c.Name.Equals(names[i], StringComparison.OrdinalIgnoreCase));
                     if (index < 0) throw new SqlError(207, "Invalid column name '" + names[i] + "'.");
                     if (!parameters.ContainsKey(values[i])) throw new SqlError(137, "Must declare the scalar variable \"" + values[i] + "\".");
-                    if (table.Columns[index].Identity && identityInsert != match.Groups[1].Value.ToLowerInvariant())
+                    if (table.Columns[index].Identity && identityInsert != table)
                         throw new SqlError(544, "Cannot insert explicit value for identity column in table '" + match.Groups[1].Value + "' when IDENTITY_INSERT is set to OFF.");
                     row[index] = Convert(table.Columns[index], parameters[values[i]]);
                     given[index] = true;
@@ -260,7 +260,7 @@ namespace SqlServer
         static Table Find(Dictionary<string, Table> tables, string name)
         {
             Table table;
-            if (!tables.TryGetValue(name.ToLowerInvariant(), out table)) throw new SqlError(208, "Invalid object name '" + name + "'.");
+            if (!tables.TryGetValue(name, out table)) throw new SqlError(208, "Invalid object name '" + name + "'.");
             return table;
         }
 
