@@ -99,4 +99,22 @@ public class HisTests
             Assert.False(form.Tim<Button>("btn_loc").Enabled);
         }
     }
+
+    [Fact]
+    public void chuan_3360_loi_khi_ghi_hay_khong_toi_may_chu_van_bao_loi()
+    {
+        string[] dong_sai = (string[])dong_2.Clone();
+        dong_sai[0] = "2a";
+        using (Main_Form form = Form_3360("his_ghi_loi", dong_1, dong_sai))
+        {
+            Assert.Equal(new[] { "*LỖI GHI DỮ LIỆU*" }, FormHelper.Dong_hop_thoai(form, form.chuan_3360));
+            Assert.Equal(1, ((DataTable)form.Tim<DataGridView>("GridView_HIS").DataSource).Rows.Count);
+        }
+        using (Main_Form form = Form_3360("his_khong_toi", dong_1))
+        {
+            form.Tim<TextBox>("txt_server_130").Text = "127.0.0.1,1";
+            Assert.Equal(new[] { "*LỖI GHI DỮ LIỆU*", "*LỖI ĐỌC DỮ LIỆU*" }, FormHelper.Dong_hop_thoai(form, form.chuan_3360));
+            Assert.False(form.Tim<Button>("btn_loc").Enabled);
+        }
+    }
 }

@@ -32,9 +32,9 @@ public class PortalTests
     }
 
     [Theory]
-    [InlineData("BV79001", 1)]
-    [InlineData("KCB79002", 2)]
-    public void Set_ACC_gui_cac_lenh_dang_nhap(string ten, int so_lan_macskcb)
+    [InlineData("BV79001", false)]
+    [InlineData("KCB79002", true)]
+    public void Set_ACC_gui_cac_lenh_dang_nhap(string ten, bool co_macskcb)
     {
         using (Main_Form form = FormHelper.Mo_form())
         {
@@ -43,16 +43,14 @@ public class PortalTests
             form.Tim<TextBox>("txt_ma_cskcb").Text = "79001";
             form.Tim<RichTextBox>("richTextBox_Captcha").Text = "AbC9";
             form.Set_ACC();
-            string macskcb = "document.getElementById('macskcb').value='79001'";
+            string[] macskcb = co_macskcb ? new[] { "document.getElementById('macskcb').value='79001'" } : new string[0];
             string[] lenh =
             {
                 "document.getElementById('Captcha_TB_I').value='abc9'",
                 "document.getElementById('username').value='" + ten + "'",
                 "document.getElementById('password').value='m\\'k'",
-                macskcb,
-                "login();",
             };
-            Assert.Equal(Enumerable.Repeat(macskcb, so_lan_macskcb - 1).Concat(lenh), form.Tim<ChromiumWebBrowser>("browser").Scripts);
+            Assert.Equal(macskcb.Concat(lenh).Concat(macskcb).Concat(new[] { "login();" }), form.Tim<ChromiumWebBrowser>("browser").Scripts);
         }
     }
 
@@ -94,7 +92,7 @@ public class PortalTests
         {
             string html = Trang("gvDanhSachHoSo_DXMainTable", "dxgvDataRow", "<b class=\"dxp-lead dxp-summary\">Page 1 of 1 (2 items)</b>",
                 Dong_danh_sach("1", "DN4797932123456", "05/01/2024", "200000,5", "160000,4", "40000,1"),
-                Dong_danh_sach("2", "HT3797932654321", "03/01/2024", "150000", "150000", "&nbsp;"));
+                Dong_danh_sach("2", "HT3797932654321", "03/01/2024", "150000", "150000", "&nbsp;").Take(22).ToArray());
             Nap(form, html);
             DataGridView luoi = form.Tim<DataGridView>("GridView_Web");
             Assert.Equal(3, luoi.Rows.Count);

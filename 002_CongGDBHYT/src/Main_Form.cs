@@ -173,19 +173,23 @@ namespace Cong_GDBHYT
             }
             catch (Exception Err)
             {
+                Cnn.Close();
                 MessageBox.Show("Hãy kiểm tra lại thông tin dữ liệu! " +"\r\n" + Err.Message, "*LỖI GHI DỮ LIỆU*", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             // This runs even after a failed write, so the grid then shows whatever the table
-            // holds. If the table could not be created, this query throws outside the try.
-            Cnn.Open();
-            string View_bao_cao = "SELECT * FROM baocao_his";
-            txt_code.Text = View_bao_cao;
-            SqlDataAdapter DA = new SqlDataAdapter(View_bao_cao, Cnn);
-            DataTable DT = new DataTable();
-            DA.Fill(DT);
-            GridView_HIS.DataSource = DT;
-            Cnn.Close();
+            // holds. If the server can't be reached or the table could not be created, the error
+            // is shown and the grid is left as it was.
+            try
+            {
+                Cnn.Open();
+                string View_bao_cao = "SELECT * FROM baocao_his";
+                txt_code.Text = View_bao_cao;
+                SqlDataAdapter DA = new SqlDataAdapter(View_bao_cao, Cnn);
+                DataTable DT = new DataTable();
+                DA.Fill(DT);
+                GridView_HIS.DataSource = DT;
+                Cnn.Close();
                 // A count of 1 means only the placeholder row is present, so filtering and export
                 // stay disabled.
                 if (GridView_HIS.RowCount > 1)
@@ -193,7 +197,11 @@ namespace Cong_GDBHYT
                     btn_loc.Enabled = true;
                     btn_xuat_excel_ds.Visible = true;
                 }
-            
+            }
+            catch (Exception Err)
+            {
+                MessageBox.Show(Err.Message, "*LỖI ĐỌC DỮ LIỆU*", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
         /// <summary>
         /// This escapes text for a single-quoted JavaScript literal. The backslash is doubled first
@@ -217,7 +225,8 @@ namespace Cong_GDBHYT
             browser.ExecuteScriptAsync("document.getElementById('Captcha_TB_I').value='" + Chuoi_js(richTextBox_Captcha.Text.ToLower()) + "'"); 
             browser.ExecuteScriptAsync("document.getElementById('username').value='" + Chuoi_js(txt_username_gdbh.Text) + "'"); 
             browser.ExecuteScriptAsync("document.getElementById('password').value='" + Chuoi_js(txt_password.Text) + "'");
-            browser.ExecuteScriptAsync("document.getElementById('macskcb').value='" + Chuoi_js(txt_ma_cskcb.Text) + "'"); 
+            if (txt_username_gdbh.Text.IndexOf("BV") == -1)
+                browser.ExecuteScriptAsync("document.getElementById('macskcb').value='" + Chuoi_js(txt_ma_cskcb.Text) + "'"); 
             browser.ExecuteScriptAsync("login();"); 
             }
             catch (Exception Err)
@@ -343,7 +352,7 @@ namespace Cong_GDBHYT
                         var tableNodes = htmldoc.DocumentNode.SelectNodes("//*[@id='gvDoiChieuHS79A_DXMainTable']//tr");
                         if (tableNodes != null)
                         {
-                            var allRows = htmldoc.DocumentNode.SelectNodes("//tr[contains(@class,'dxgvDataRow_EIS')]");
+                            var allRows = htmldoc.DocumentNode.SelectNodes("//tr[contains(@class,'dxgvDataRow_EIS')]") ?? new HtmlAgilityPack.HtmlNodeCollection(null);
 
                             foreach (var row in allRows)
                             {
@@ -433,7 +442,7 @@ namespace Cong_GDBHYT
                             {
                                 var tds = row.SelectNodes("td");
                                 // Data rows have at least 22 cells. The offsets below reach
-                                // vi_tri_M + 17, which is 22.
+                                // vi_tri_M + 17, which is 22, read only when the row has it.
                                 if (tds == null || tds.Count < 22) continue;
                                 try
                                 {
@@ -484,7 +493,7 @@ namespace Cong_GDBHYT
                                             tds[vi_tri_M + 13].InnerText.Trim(),
                                             tds[vi_tri_M + 14].InnerText.Trim(),
                                             tds[vi_tri_M + 16].InnerText.Replace("&nbsp;","Chưa đề nghị").Trim(),
-                                            tds[vi_tri_M + 17].InnerText.Trim()
+                                            tds.Count > vi_tri_M + 17 ? tds[vi_tri_M + 17].InnerText.Trim() : ""
                                         };
 
                                         allRows.Add(data);
@@ -527,8 +536,9 @@ namespace Cong_GDBHYT
                 try
                 {
 
-                    tt += double.Parse(GridView_HIS.Rows[i].Cells["T_TONGCHI"].Value.ToString());
+                    double tong_chi = double.Parse(GridView_HIS.Rows[i].Cells["T_TONGCHI"].Value.ToString());
                     tbh += double.Parse(GridView_HIS.Rows[i].Cells["T_BHTT"].Value.ToString());
+                    tt += tong_chi;
                     double gia_tien = (double.Parse(GridView_HIS.Rows[i].Cells["T_TONGCHI"].Value.ToString()) - double.Parse(GridView_HIS.Rows[i].Cells["T_BHTT"].Value.ToString()));
                     // The patient share is the total minus the insurer amount, rounded to 2
                     // places. Midpoint values go to the even digit, so 0.125 becomes 0.12.
