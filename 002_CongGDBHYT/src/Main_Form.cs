@@ -537,9 +537,10 @@ namespace Cong_GDBHYT
                 {
 
                     double tong_chi = double.Parse(GridView_HIS.Rows[i].Cells["T_TONGCHI"].Value.ToString());
-                    tbh += double.Parse(GridView_HIS.Rows[i].Cells["T_BHTT"].Value.ToString());
+                    double bao_hiem = double.Parse(GridView_HIS.Rows[i].Cells["T_BHTT"].Value.ToString());
                     tt += tong_chi;
-                    double gia_tien = (double.Parse(GridView_HIS.Rows[i].Cells["T_TONGCHI"].Value.ToString()) - double.Parse(GridView_HIS.Rows[i].Cells["T_BHTT"].Value.ToString()));
+                    tbh += bao_hiem;
+                    double gia_tien = (tong_chi - bao_hiem);
                     // The patient share is the total minus the insurer amount, rounded to 2
                     // places. Midpoint values go to the even digit, so 0.125 becomes 0.12.
                     GridView_HIS.Rows[i].Cells["T_BNTT"].Value = Math.Round(gia_tien, 2, MidpointRounding.ToEven);
