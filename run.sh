@@ -16,7 +16,7 @@ export MONO_IOMAP=all LANG=vi_VN.UTF-8
 if [ "$1" = start ]; then
     mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe 14330 &
     trap 'kill $!' EXIT
-    mono 002_CongGDBHYT/bin/Debug/net48/Cong_GDBHYT.exe
+    mono Cong_GDBHYT/bin/Debug/net48/Cong_GDBHYT.exe
 else
     packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
     xvfb-run -a mono "${packages}xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/Tests.dll
