@@ -106,8 +106,8 @@ namespace Cong_GDBHYT
                     // The money columns are nvarchar, so the values are stored as the text shown
                     // in the grid and are not summed by SQL. makcb is NOT NULL, so every insert
                     // must supply it.
-                    Cnn.Open(); string Code_1 = "CREATE TABLE [dbo].[baocao_his]([stt] [int] IDENTITY(1,1) NOT NULL, [makcb] [nvarchar](20) NOT NULL, [MA_THE] [nvarchar](50) NULL, [mabn] [nvarchar](20) NULL, [hoten] [nvarchar](50) NULL, [ngaydk] [datetime] NULL, [ngaytt] [datetime] NULL,[tongsautru] [nvarchar](30) NULL,[bhtt] [nvarchar](30) NULL,[bntt] [nvarchar](30) NULL )";
-                    SqlCommand tao_moi = new SqlCommand(Code_1, Cnn); //Tạo mới
+                    Cnn.Open(); string Tao_bang = "CREATE TABLE [dbo].[baocao_his]([stt] [int] IDENTITY(1,1) NOT NULL, [makcb] [nvarchar](20) NOT NULL, [MA_THE] [nvarchar](50) NULL, [mabn] [nvarchar](20) NULL, [hoten] [nvarchar](50) NULL, [ngaydk] [datetime] NULL, [ngaytt] [datetime] NULL,[tongsautru] [nvarchar](30) NULL,[bhtt] [nvarchar](30) NULL,[bntt] [nvarchar](30) NULL )";
+                    SqlCommand tao_moi = new SqlCommand(Tao_bang, Cnn); //Tạo mới
                     SqlDataReader thu_2 = tao_moi.ExecuteReader();
                     Cnn.Close();
                 }
@@ -124,7 +124,7 @@ namespace Cong_GDBHYT
                         // Any empty cell makes Value null, and ToString then throws. That ends the
                         // whole copy and jumps to the error message, so rows already collected are
                         // not inserted.
-                        string stt_123 = GridView_HIS.Rows[a].Cells["stt_his"].Value.ToString();
+                        string stt = GridView_HIS.Rows[a].Cells["stt_his"].Value.ToString();
                         string maBHYT = GridView_HIS.Rows[a].Cells["MA_THE"].Value.ToString();
                         // Spaces are stripped from the patient code because the same value is
                         // written to both mabn and makcb.
@@ -142,7 +142,7 @@ namespace Cong_GDBHYT
        System.Globalization.CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss");//Chuyển đổi sang định dạng ngày thích hợp
                         // The order here is stt, mabn, makcb, MA_THE, hoten, the two dates, then
                         // the three amounts. The insert below reads the values by these positions.
-                        ds_dong.Add(new string[] { stt_123, mabn, mabn, maBHYT, hoten, ngayden, ngayra, tongchi, baohiem, nguoibenh });
+                        ds_dong.Add(new string[] { stt, mabn, mabn, maBHYT, hoten, ngayden, ngayra, tongchi, baohiem, nguoibenh });
 
                 }
 
