@@ -96,7 +96,7 @@ namespace Cong_GDBHYT
                     // The report table is rebuilt on every run. The empty catch lets the first run
                     // carry on when baocao_his does not exist yet.
                     SqlCommand Xoa = new SqlCommand("DROP TABLE baocao_his", Cnn); //Xóa table cũ
-                    SqlDataReader thu_1 = Xoa.ExecuteReader();
+                    Xoa.ExecuteReader();
                     Cnn.Close();
                 }catch { }
 
@@ -108,7 +108,7 @@ namespace Cong_GDBHYT
                     // must supply it.
                     Cnn.Open(); string Tao_bang = "CREATE TABLE [dbo].[baocao_his]([stt] [int] IDENTITY(1,1) NOT NULL, [makcb] [nvarchar](20) NOT NULL, [MA_THE] [nvarchar](50) NULL, [mabn] [nvarchar](20) NULL, [hoten] [nvarchar](50) NULL, [ngaydk] [datetime] NULL, [ngaytt] [datetime] NULL,[tongsautru] [nvarchar](30) NULL,[bhtt] [nvarchar](30) NULL,[bntt] [nvarchar](30) NULL )";
                     SqlCommand tao_moi = new SqlCommand(Tao_bang, Cnn); //Tạo mới
-                    SqlDataReader thu_2 = tao_moi.ExecuteReader();
+                    tao_moi.ExecuteReader();
                     Cnn.Close();
                 }
                 catch { }
@@ -137,9 +137,9 @@ namespace Cong_GDBHYT
                         // They are rewritten as yyyy-MM-dd HH:mm:ss so SQL Server can convert them
                         // into the datetime columns.
                         string ngayden = DateTime.ParseExact(GridView_HIS.Rows[a].Cells["NGAY_VAO"].Value.ToString(), "yyyyMMddHHmm",
-       System.Globalization.CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss");//Chuyển đổi sang định dạng ngày thích hợp
+       CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss");//Chuyển đổi sang định dạng ngày thích hợp
                         string ngayra = DateTime.ParseExact(GridView_HIS.Rows[a].Cells["NGAY_RA"].Value.ToString(), "yyyyMMddHHmm",
-       System.Globalization.CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss");//Chuyển đổi sang định dạng ngày thích hợp
+       CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss");//Chuyển đổi sang định dạng ngày thích hợp
                         // The order here is stt, mabn, makcb, MA_THE, hoten, the two dates, then
                         // the three amounts. The insert below reads the values by these positions.
                         ds_dong.Add(new string[] { stt, mabn, mabn, maBHYT, hoten, ngayden, ngayra, tongchi, baohiem, nguoibenh });
@@ -283,7 +283,7 @@ namespace Cong_GDBHYT
                 try { tnb += ConvertToDouble(GridView_Web.Rows[i].Cells["benhnhantt"].Value); } catch { }
 
             }
-            txt_tong_bn_gd.Text = (y1).ToString();
+            txt_tong_bn_gd.Text = y1.ToString();
             txt_tong_tien_gd.Text = String.Format("{0:#,##0.00}", tt);
             txt_tong_bhtt_gd.Text = String.Format("{0:#,##0.00}", tbh);
             txt_tong_bntt_gd.Text = String.Format("{0:#,##0.00}", tnb);
@@ -301,8 +301,8 @@ namespace Cong_GDBHYT
             str = str.Replace(",", ".");
 
             double result;
-            if (double.TryParse(str, System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out result))
+            if (double.TryParse(str, NumberStyles.Any,
+                CultureInfo.InvariantCulture, out result))
                 return result;
 
             return 0d;
@@ -352,7 +352,7 @@ namespace Cong_GDBHYT
                         var tableNodes = htmldoc.DocumentNode.SelectNodes("//*[@id='gvDoiChieuHS79A_DXMainTable']//tr");
                         if (tableNodes != null)
                         {
-                            var allRows = htmldoc.DocumentNode.SelectNodes("//tr[contains(@class,'dxgvDataRow_EIS')]") ?? new HtmlAgilityPack.HtmlNodeCollection(null);
+                            var allRows = htmldoc.DocumentNode.SelectNodes("//tr[contains(@class,'dxgvDataRow_EIS')]") ?? new HtmlNodeCollection(null);
 
                             foreach (var row in allRows)
                             {
@@ -528,7 +528,6 @@ namespace Cong_GDBHYT
             int y1 = y - 1;
             double tt = 0;
             double tbh = 0;
-            double tnb;
             // The loop again stops before the placeholder row. Any exception skips the rest of
             // that row, including the date conversion.
             for (int i = 0; i <= y - 2; i++)
@@ -540,7 +539,7 @@ namespace Cong_GDBHYT
                     double bao_hiem = double.Parse(GridView_HIS.Rows[i].Cells["T_BHTT"].Value.ToString());
                     tt += tong_chi;
                     tbh += bao_hiem;
-                    double gia_tien = (tong_chi - bao_hiem);
+                    double gia_tien = tong_chi - bao_hiem;
                     // The patient share is the total minus the insurer amount, rounded to 2
                     // places. Midpoint values go to the even digit, so 0.125 becomes 0.12.
                     GridView_HIS.Rows[i].Cells["T_BNTT"].Value = Math.Round(gia_tien, 2, MidpointRounding.ToEven);
@@ -558,8 +557,7 @@ namespace Cong_GDBHYT
             // The patient total is derived from the two sums, not from the rounded per-row values,
             // so it can differ from the sum of T_BNTT by cents.
             double btt = tt - tbh;
-            Math.Round(btt, 2);
-            Tong_BN.Text = (y1).ToString();
+            Tong_BN.Text = y1.ToString();
             tongtien.Text = String.Format("{0:#,##0.00}", tt);
             Tong_BNTT.Text = String.Format("{0:#,##0.00}", btt);
             Tong_BHTT.Text = String.Format("{0:#,##0.00}", tbh);
